@@ -69,7 +69,7 @@ public class City
             floor.SetParent(layers, false);
             Map.mapLayers.Add(f, new MapController.MapLayer { baseContainer = floor });
         }
-        Make<Image>("IconDeath").sprite = Picture("IconDeath");
+        Picture("IconDeath");
 
         NewAddress diner = Address("Diner", "Diner", 0, null);
         Diner = Button(diner);
@@ -77,7 +77,7 @@ public class City
         control.nodes.Add(Node(2, 4, 1));
         control.nodes.Add(Node(4, 6, 1));
         ControlRoom = Button(control);
-        Camera = Furnish(control.rooms[0], "SecurityCamera", Node(3, 5, 1));
+        Camera = Furnish(control.rooms[0], "SecurityCamera", Node(4, 6, 1));
         NewAddress hall = Address("Hall", "Hallway", 2, null);
         Vending = Furnish(hall.rooms[0], "VendingMachine", Node(6, 2, 2));
 
