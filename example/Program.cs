@@ -26,6 +26,7 @@ for (Time.frameCount = 1; Time.frameCount <= 3; Time.frameCount++)
 for (int i = 0; i < 12; i++) city.Diner.UnloadMapImage();
 Console.WriteLine($"after the unload requests: diner picture {(city.Diner.tex != null ? "kept" : "unloaded")}, "
     + $"control room picture {(city.ControlRoom.tex != null ? "kept" : "unloaded")}");
+// The game hides the kept control room while it is out of view.
 city.ControlRoom.generatedImage.enabled = false;
 city.Diner.GenerateMapImage();
 city.ControlRoom.GenerateMapImage();

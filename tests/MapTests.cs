@@ -71,12 +71,18 @@ public class MapTests
     }
 
     [Fact]
-    public void TrackedMarkersAreSizedAndKeptSolidOnOtherFloors()
+    public void TrackedMarkersAreSized()
+    {
+        City city = Fresh();
+        Assert.Equal(20f, city.Map.AddNewTrackedObject(city.Node(1, 1, 0), new Vector2(10f, 10f)).sizeDelta.x);
+    }
+
+    [Fact]
+    public void TrackedMarkersStaySolidOnOtherFloors()
     {
         City city = Fresh();
         NewNode other = city.Node(1, 1, 2), shown = city.Node(1, 1, 0);
         RectTransform marker = city.Map.AddNewTrackedObject(other, new Vector2(10f, 10f));
-        Assert.Equal(20f, marker.sizeDelta.x);
         var renderer = (CanvasRenderer)marker.GetComponent("CanvasRenderer");
         city.Map.UpdateTrackedObject(marker, other);
         Assert.Equal(0.75f, renderer.GetAlpha());
@@ -105,7 +111,7 @@ public class MapTests
     }
 
     [Fact]
-    public void BuildingsStayDrawnUntilTheThresholdOrTheCap()
+    public void BuildingsStayDrawnUntilTheThreshold()
     {
         City city = Fresh();
         MapAddressButtonController b = city.Diner;
@@ -126,10 +132,17 @@ public class MapTests
         Assert.Same(tex, b.tex);
         b.UnloadMapImage();
         Assert.Null(b.tex);
+        city.Map.CloseMap();
+        Assert.Contains("[MAP] drawn so far", log.ToString());
+    }
 
+    [Fact]
+    public void KeptBuildingsAreShownAgainUnlessRebuiltCappedOrSwitchedOff()
+    {
+        MapAddressButtonController b = Fresh().Diner;
         // A kept picture is shown again, unless a rebuild is pending.
         b.GenerateMapImage();
-        tex = b.tex;
+        Texture2D tex = b.tex;
         b.generatedImage.enabled = false;
         b.GenerateMapImage();
         Assert.Same(tex, b.tex);
@@ -145,8 +158,6 @@ public class MapTests
         b.GenerateMapImage();
         With(Plugin.KeepImages, false, () => b.UnloadMapImage());
         Assert.Null(b.tex);
-        city.Map.CloseMap();
-        Assert.Contains("[MAP] drawn so far", log.ToString());
     }
 
     [Fact]

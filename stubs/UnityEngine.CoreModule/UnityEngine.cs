@@ -158,7 +158,7 @@ namespace UnityEngine
         public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
     }
 
-    public struct Quaternion { public float x, y, z, w; }
+    public struct Quaternion { }
 
     public struct Color
     {
