@@ -52,7 +52,6 @@ public class City
     public readonly NewBuilding Building = new NewBuilding();
     public readonly MapAddressButtonController Diner, ControlRoom;
     public readonly FurnitureLocation Camera, Vending;
-    public readonly Citizen Found, Unfound, TakenAway;
 
     public City()
     {
@@ -82,10 +81,9 @@ public class City
         NewAddress hall = Address("Hall", "Hallway", 2, null);
         Vending = Furnish(hall.rooms[0], "VendingMachine", Node(6, 2, 2));
 
-        Found = Dead("Ann Byrne", 1, diner, Node(1, 1, 0), true);
-        Unfound = Dead("Bo Carter", 2, hall, Node(7, 3, 2), false);
-        TakenAway = Dead("Cy Dunn", 3, control, Node(5, 5, 1), true);
-        TakenAway.removedFromWorld = true;
+        Dead("Ann Byrne", 1, diner, Node(1, 1, 0), true);
+        Dead("Bo Carter", 2, hall, Node(7, 3, 2), false);
+        Dead("Cy Dunn", 3, control, Node(5, 5, 1), true).removedFromWorld = true;
     }
 
     static T Make<T>(string name) where T : Component, new() => new GameObject(name).AddComponent<T>();
