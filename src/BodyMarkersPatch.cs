@@ -79,9 +79,7 @@ namespace SoDMapImprovements
                         Il2CppSystem.Collections.Generic.Dictionary<int, NewFloor> floors = node.building?.floors;
                         if (floors != null)
                         {
-                            Il2CppSystem.Collections.Generic.Dictionary<int, NewFloor>.Enumerator fe = floors.GetEnumerator();
-                        while (fe.MoveNext()) { Il2CppSystem.Collections.Generic.KeyValuePair<int, NewFloor> kv = fe.Current; { lo = Math.Min(lo, kv.Key); hi = Math.Max(hi, kv.Key); }
-                        }
+                            foreach (var kv in floors) { lo = Math.Min(lo, kv.Key); hi = Math.Max(hi, kv.Key); }
                         }
                     }
                     catch { }
@@ -104,8 +102,8 @@ namespace SoDMapImprovements
                             + $"{c.currentGameLocation?.name ?? "?"} (died at {(where.Length > 0 ? where : "unknown")})");
                     }
 
-                    Il2CppSystem.Collections.Generic.Dictionary<int, MapController.MapLayer>.Enumerator ld = __instance.mapLayers.GetEnumerator();
-            while (ld.MoveNext()) { var layer = ld.Current;
+                    foreach (var layer in __instance.mapLayers)
+                    {
                         int floor = layer.Key;
                         if (layer.Value.baseContainer == null || floor < lo || floor > hi) continue;
                         var go = new GameObject("MapImprovementsBody");

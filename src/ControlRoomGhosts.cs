@@ -56,7 +56,7 @@ namespace SoDMapImprovements
                 {
                     // FindObjectsOfTypeAll also returns objects that are in no scene, such as
                     // assets and prefabs, so only buttons in a valid scene are counted.
-                    if (ic == null || ic.gameObject.scene.IsValid() == false || ic.typeIcon == null || ic.typeIcon.sprite == null) continue;
+                    if (ic == null || !ic.gameObject.scene.IsValid() || ic.typeIcon == null || ic.typeIcon.sprite == null) continue;
                     string nm = ic.typeIcon.sprite.name;
                     // Camera icons carry their address preset name so the log shows which kinds of
                     // address draw a camera.
@@ -76,7 +76,7 @@ namespace SoDMapImprovements
                 int found = 0, placed = 0;
                 foreach (var b in Resources.FindObjectsOfTypeAll<MapAddressButtonController>())
                 {
-                    if (b == null || b.gameObject.scene.IsValid() == false) continue;
+                    if (b == null || !b.gameObject.scene.IsValid()) continue;
                     NewAddress addr = b.gameLocation?.thisAsAddress;
                     if (addr == null || addr.addressPreset == null
                         || addr.addressPreset.name != "ControlRoom") continue;
@@ -115,7 +115,7 @@ namespace SoDMapImprovements
                         // The mean of the node coordinates: nodes at (2,4) and (4,6) give (3,5).
                         // The averaged z is later replaced by each layer's floor.
                         Vector3 centre = Vector3.zero;
-                        foreach (NewNode nd in addr.nodes) centre += (Vector3)nd.nodeCoord;
+                        foreach (NewNode nd in addr.nodes) centre += nd.nodeCoord;
                         ghosts.Add((centre / addr.nodes.Count, camera));
                     }
 
@@ -135,15 +135,13 @@ namespace SoDMapImprovements
                         Il2CppSystem.Collections.Generic.Dictionary<int, NewFloor> floors = addr.building?.floors;
                         if (floors != null)
                         {
-                            Il2CppSystem.Collections.Generic.Dictionary<int, NewFloor>.Enumerator fe = floors.GetEnumerator();
-                        while (fe.MoveNext()) { Il2CppSystem.Collections.Generic.KeyValuePair<int, NewFloor> kv = fe.Current; { lo = Math.Min(lo, kv.Key); hi = Math.Max(hi, kv.Key); }
-                        }
+                            foreach (var kv in floors) { lo = Math.Min(lo, kv.Key); hi = Math.Max(hi, kv.Key); }
                         }
                     }
                     catch { }
 
-                    Il2CppSystem.Collections.Generic.Dictionary<int, MapController.MapLayer>.Enumerator le = __instance.mapLayers.GetEnumerator();
-            while (le.MoveNext()) { var byFloor = le.Current;
+                    foreach (var byFloor in __instance.mapLayers)
+                    {
                         int floor = byFloor.Key;
                         if (byFloor.Value.baseContainer == null) continue;
                         if (!(lo > hi || (floor >= lo && floor <= hi))) continue;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using UnityEngine;
@@ -72,13 +73,13 @@ namespace SoDMapImprovements
                 builtFor = data;
                 // Empty entries are dropped, so a trailing comma or ",," does not match every
                 // piece of furniture.
-                string[] wanted = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(Plugin.FurnitureIcons.Value.Split(','), x => x.Trim()), x => x.Length > 0));
+                string[] wanted = Plugin.FurnitureIcons.Value.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
                 if (wanted.Length == 0) return;
                 int icons = 0, skipped = 0;
                 var perName = new SortedDictionary<string, int>();
                 for (int i = 0; i < data.roomDirectory.Count; i++)
                 {
-                    Il2CppSystem.Collections.Generic.List<FurnitureLocation> list = data.roomDirectory[i]?.individualFurniture;
+                    var list = data.roomDirectory[i]?.individualFurniture;
                     for (int j = 0; list != null && j < list.Count; j++)
                     {
                         FurnitureLocation fl = list[j];
@@ -128,7 +129,7 @@ namespace SoDMapImprovements
                     }
                 }
                 foreach (var kv in perName) Plugin.L.LogInfo($"[ICONS] {kv.Key}: {kv.Value} on the map");
-                Plugin.L.LogInfo($"[ICONS] furniture with a map symbol: {string.Join(", ", System.Linq.Enumerable.Select(seenNames, kv => kv.Key + " " + kv.Value))}");
+                Plugin.L.LogInfo($"[ICONS] furniture with a map symbol: {string.Join(", ", seenNames.Select(kv => kv.Key + " " + kv.Value))}");
                 // Cleared after logging, so a later city logs only its own furniture.
                 seenNames.Clear();
                 Plugin.L.LogInfo($"[ICONS] {icons} furniture icons added{(skipped > 0 ? $", {skipped} skipped (no map floor)" : "")}");
