@@ -112,7 +112,7 @@ namespace SoDMapImprovements
                         rt.anchorMin = rt.anchorMax = new Vector2(0f, 0f);
                         rt.pivot = new Vector2(0.5f, 0.5f);
                         rt.anchoredPosition = p;
-                        float sd = Math.Max(1f, Plugin.VendingScale.Value) * 1.5f;
+                        float sd = Math.Max(1f, Plugin.FurnitureScale.Value) * 1.5f;
                         rt.sizeDelta = new Vector2(cell * sd, cell * sd);
                         var img = go.AddComponent<Image>();
                         img.raycastTarget = false;

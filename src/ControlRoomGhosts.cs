@@ -153,7 +153,7 @@ namespace SoDMapImprovements
                             // map.
                             Vector2 p = __instance.NodeCoordToMap(new Vector3(nc.x, nc.y, floor));
                             // One node step along x, in map units, so markers scale with the map.
-                            // With a step of 12 and VendingScale 2, a marker is 12 × 2 × 1.5 = 36
+                            // With a step of 12 and FurnitureScale 2, a marker is 12 × 2 × 1.5 = 36
                             // wide.
                             float cell = (__instance.NodeCoordToMap(new Vector3(nc.x + 1f, nc.y, floor)) - p).magnitude;
                             var go = new GameObject("MapImprovementsControlRoom");
@@ -164,9 +164,9 @@ namespace SoDMapImprovements
                             rt.anchorMin = rt.anchorMax = new Vector2(0f, 0f);
                             rt.pivot = new Vector2(0.5f, 0.5f);
                             rt.anchoredPosition = p;
-                            // VendingScale below 1 is raised to 1, so a marker is never smaller
+                            // FurnitureScale below 1 is raised to 1, so a marker is never smaller
                             // than 1.5 cells.
-                            float sd = Math.Max(1f, Plugin.VendingScale.Value) * 1.5f;
+                            float sd = Math.Max(1f, Plugin.FurnitureScale.Value) * 1.5f;
                             rt.sizeDelta = new Vector2(cell * sd, cell * sd);
                             var img = go.AddComponent<Image>();
                             // The marker takes no raycasts, so clicks pass through to the map

@@ -65,7 +65,7 @@ namespace SoDMapImprovements
         {
             try
             {
-                float s = Plugin.VendingScale.Value;
+                float s = Plugin.FurnitureScale.Value;
                 CityData data = CityData.Instance;
                 // builtFor makes icons get built only once per city; reopening the map with the
                 // same city does nothing.
@@ -110,14 +110,14 @@ namespace SoDMapImprovements
                         // One floor tile in map units is the distance to the next node along x;
                         // the icon size is that times the scale, so a 20-unit tile at scale 2
                         // gives 40 by 40.
-                        float pf = (__instance.NodeCoordToMap(new Vector3(c.x + 1, c.y, c.z)) - at).magnitude;
+                        float cell = (__instance.NodeCoordToMap(new Vector3(c.x + 1, c.y, c.z)) - at).magnitude;
                         var o = new GameObject("MapImprovementsIcon");
                         RectTransform rt = o.AddComponent<RectTransform>();
                         rt.SetParent(HolderFor(layer.baseContainer), false);
                         rt.anchorMin = rt.anchorMax = new Vector2(0f, 0f);
                         rt.pivot = new Vector2(0.5f, 0.5f);
                         rt.anchoredPosition = at;
-                        rt.sizeDelta = new Vector2(pf * s, pf * s);
+                        rt.sizeDelta = new Vector2(cell * s, cell * s);
                         Image im = o.AddComponent<Image>();
                         // The icon does not take clicks, so address buttons beneath it still
                         // respond.

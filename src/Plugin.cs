@@ -25,7 +25,7 @@ namespace SoDMapImprovements
         // --- furniture icons on the map ---
         // Furniture gets no map icon of its own in the game; which pieces get one is a
         // list in the config.
-        internal static ConfigEntry<float> VendingScale;
+        internal static ConfigEntry<float> FurnitureScale;
         internal static ConfigEntry<string> FurnitureIcons;
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace SoDMapImprovements
             // drawn-building limit is raised to when the map opens.
             MaxImages = Config.Bind("Map", "MaxDrawnBuildings", 3000,
                 "How many drawn buildings are kept at most. Past this, buildings out of view are unloaded again as in the base game. Lower it if the game uses too much memory.");
-            VendingScale = Config.Bind("Icons", "FurnitureIconScale", 2.0f,
+            FurnitureScale = Config.Bind("Icons", "FurnitureIconScale", 2.0f,
                 "Size of the extra map icons for vending machines and the other furniture below, in floor tiles (0 = off).");
             FurnitureIcons = Config.Bind("Icons", "FurnitureWithIcons",
                 "VendingMachine,ColaMachine,SnackMachine,CigaretteMachine,ElGenMachine,PoliceAutomat",
@@ -66,10 +66,10 @@ namespace SoDMapImprovements
                 "How solid the markers of tracked people are while they are on another floor than the one you are looking at (0 = the game's own faded look, 1 = not faded at all).");
             // Only a stored value of exactly 2.5 is changed; any other value the user set is left
             // as it is.
-            if (System.Math.Abs(VendingScale.Value - 2.5f) < 0.001f)
+            if (System.Math.Abs(FurnitureScale.Value - 2.5f) < 0.001f)
             {
                 // an earlier default of 2.5 is brought to the current one
-                VendingScale.Value = 2.0f;
+                FurnitureScale.Value = 2.0f;
             }
             // Only exact matches of the earlier default strings are replaced, so a list the user
             // edited survives.
@@ -78,7 +78,7 @@ namespace SoDMapImprovements
                 // earlier defaults are replaced by the current list
                 FurnitureIcons.Value = (string)FurnitureIcons.DefaultValue;
             }
-            // Each patch class is applied on its own; MapController.OpenMap has postfixes in three
+            // Each patch class is applied on its own; MapController.OpenMap has postfixes in six
             // of them, which all run when the map opens.
             var h = new Harmony("alnotra.sod.mapimprovements");
             h.PatchAll(typeof(IconPatches));

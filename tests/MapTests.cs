@@ -51,7 +51,7 @@ public class MapTests
         string cfg = File.ReadAllText("BepInEx/config/alnotra.sod.mapimprovements.cfg");
         Assert.Equal(12, cfg.Split('\n').Count(l => l.Contains(" = ") && !l.StartsWith("#")));
         Assert.Equal(3f, Plugin.PlaceScale.Value);
-        Assert.Equal(2f, Plugin.VendingScale.Value);
+        Assert.Equal(2f, Plugin.FurnitureScale.Value);
         Assert.Equal(Plugin.FurnitureIcons.DefaultValue, Plugin.FurnitureIcons.Value);
         Assert.Equal(12, Plugin.ReleaseAsks.Value);
         Assert.Contains("FurnitureIconScale = 2\n", cfg.Replace("\r", ""));
@@ -182,7 +182,7 @@ public class MapTests
         With(Plugin.FurnitureIcons, ",cooler,,", () => city.Map.OpenMap());
         Assert.Single(Marks(city, "MapImprovementsIcon", 2));
         Assert.Empty(Marks(city, "MapImprovementsIcon", 1));
-        With(Plugin.VendingScale, 0f, () => Fresh().Map.OpenMap());
+        With(Plugin.FurnitureScale, 0f, () => Fresh().Map.OpenMap());
         Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<Image>(), i => i.name == "MapImprovementsIcon");
         city = Fresh();
         city.Furnish(city.Data.roomDirectory[0], "VendingMachine", city.Node(1, 1, 7));
